@@ -4,6 +4,7 @@ using System.Reflection;
 using HarmonyLib;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Code = Mono.Cecil.Cil.Code;
 using UnityEngine;
 
 namespace ScopePartitioningLibrary;
@@ -196,12 +197,12 @@ internal static class Discovery
                 }
 
                 PlayerScope scope = ScopeRules.Decide(Outer(m.DeclaringType), m.Name, out string rule);
-                // A method not found at runtime gets the GameDirector scope, which Apply skips.
+                // A method not found at runtime gets scope None, which Apply skips.
                 result.Lookups.Add(new PlayerLookup
                 {
                     Method = runtime,
                     Name = m.DeclaringType.FullName + "." + m.Name,
-                    Scope = runtime != null ? scope : PlayerScope.GameDirector,
+                    Scope = runtime != null ? scope : PlayerScope.None,
                     Rule = runtime != null ? rule : "not found at runtime",
                     ReadsListDirectly = direct,
                     WritesList = listWriters.Contains(m),
@@ -283,9 +284,9 @@ internal static class Patcher
 
         foreach (PlayerLookup lookup in found.Lookups)
         {
-            // The GameDirector scope means "leave as is". Those methods keep reading the real
+            // Scope None means "leave as is". Those methods keep reading the real
             // list.
-            if (lookup.Scope == PlayerScope.GameDirector || lookup.Method == null) continue;
+            if (lookup.Scope == PlayerScope.None || lookup.Method == null) continue;
             try
             {
                 // The scope is registered before patching and removed again if Patch throws.

@@ -31,6 +31,19 @@ public static partial class ProxyLookups
 	public static T? GetG<T>(GameObject g) where T : Component =>
 		Resolve(g.GetComponent<T>(), g);
 
+	/// The game's own result when there is one; else, for an object of a live proxy, its avatar or tumble.
+	private static T? Resolve<T>(T? found, GameObject owner) where T : Component
+	{
+		if (found != null)
+			return found;
+		var proxy = ProxyRegistry.ByObject(owner);
+		if (proxy == null)
+			return null;
+		if (typeof(T) == typeof(PlayerAvatar))
+			return proxy.Avatar as T;
+		return typeof(T) == typeof(PlayerTumble) ? proxy.Parts?.Tumble as T : null;
+	}
+
 	internal static readonly List<MethodBase> Targets = new();
 	private static readonly System.Type[] Mapped = { typeof(PlayerTumble), typeof(PlayerAvatar) };
 
