@@ -120,7 +120,8 @@ void Host()
     ProxyPlayer last = null;
     foreach (int slot in new[] { 0, 1 })
     {
-        last = ProxyPlayer.CreateNetworked(new ProxySettings { Name = $"Lamp {slot}", Scopes = PlayerScope.Enemies | PlayerScope.Items, EyeHeight = 1.2f + slot, RemoveDelay = 2f }, anchor, slot);
+        last = ProxyPlayer.CreateNetworked(new ProxySettings { Name = $"Lamp {slot}", Scopes = PlayerScope.Enemies | PlayerScope.Items, EyeHeight = 1.2f + slot, RemoveDelay = 2f,
+            Body = slot == 0 ? PhotonView.Find(902).GetComponent<PhysGrabObject>() : null }, anchor, slot);
         Console.WriteLine($"Host made networked proxy '{last?.Name}' (ID {last?.ViewId}).");
     }
     RealTime(15f);
@@ -136,7 +137,7 @@ void Client()
     ProxyPlayer.CreateNetworked(new ProxySettings { Name = "Not allowed" }, PhotonView.Find(LevelGenerator.AnchorViewID));
     KeyboardShortcut key = plugin.Config.Bind("Debug", "TestProxyKey", KeyboardShortcut.Empty, "").Value;
     if (key.MainKey != KeyCode.None) Press(key);
-    RealTime(12f);
+    RealTime(20f);
 }
 
 // Frames paced by the clock, so two copies run side by side; prints the proxies as they come and go.
@@ -148,7 +149,7 @@ void RealTime(float seconds)
         Engine.Step(1f / 30f);
         Thread.Sleep(33);
         string now = string.Join(", ", System.Linq.Enumerable.Select(ProxyPlayer.All, p =>
-            $"'{p.Name}' (ID {p.ViewId}, {p.Scopes}, eyes {p.VisionPoint.position.y - p.Avatar.transform.position.y:0.0} m, {(p.Alive ? "alive" : "removed")})"));
+            $"'{p.Name}' (ID {p.ViewId}, {p.Scopes}, eyes {p.VisionPoint.position.y - p.Avatar.transform.position.y:0.0} m, body {p.Body?.name ?? "none"}, {(p.Alive ? "alive" : "removed")})"));
         if (now != last) Console.WriteLine($"[{Time.time:0.0} s] Proxies here: {(now.Length > 0 ? now : "none")}");
         last = now;
     }
