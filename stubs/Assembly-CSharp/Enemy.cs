@@ -138,7 +138,7 @@ public class EnemyHunter : MonoBehaviour
         if (to.magnitude > 1.2f)
         {
             Enemy.CurrentState = EnemyState.Chase;
-            transform.position = Vector3.MoveTowards(transform.position, transform.position + to, Mathf.Min(Speed * Time.deltaTime, to.magnitude - 1.2f));
+            transform.position = Vector3.MoveTowards(transform.position, transform.position + to, Mathf.Min(Speed * Time.deltaTime, to.magnitude - 1.1f));
             return;
         }
         Enemy.CurrentState = EnemyState.Attack;
