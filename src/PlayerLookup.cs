@@ -264,8 +264,11 @@ internal static class Discovery
 /// </summary>
 internal static class Patcher
 {
-    internal static int Rewrites { get; private set; }
+    internal static int Rewrites => readsIn.Values.Sum();
     internal static int Failures { get; private set; }
+
+    /// <summary>List reads rewritten in each method, kept once however often Harmony rebuilds it.</summary>
+    private static readonly Dictionary<MethodBase, int> readsIn = new Dictionary<MethodBase, int>();
 
     /// <summary>
     /// This maps each patched method to its scope for the shared prefix, and only holds methods
@@ -353,19 +356,21 @@ internal static class Patcher
     }
 
     /// <summary>Replaces each read of PlayerList with a call that returns the list for the current scope.</summary>
-    private static IEnumerable<CodeInstruction> RewriteListReads(IEnumerable<CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> RewriteListReads(IEnumerable<CodeInstruction> instructions, MethodBase original)
     {
+        int reads = 0;
         foreach (CodeInstruction ins in instructions)
         {
             // Only Ldfld is matched; Ldflda reads are left as they are. Rewrites counts matches
-            // across all patched methods.
+            // across all patched methods, each method once.
             if (ins.opcode == System.Reflection.Emit.OpCodes.Ldfld && ins.operand is FieldInfo f && f == PlayerListField)
             {
                 ins.opcode = System.Reflection.Emit.OpCodes.Call;
                 ins.operand = ScopedList;
-                Rewrites++;
+                reads++;
             }
             yield return ins;
         }
+        readsIn[original] = reads;
     }
 }

@@ -87,7 +87,7 @@ public class StartTests
         Assert.True(ScopeReport.Ready);
         Assert.Equal(new[] { "PlayerGetAll", "PlayerGetNearestPlayerAvatarWithinRange" }, ScopeReport.Helpers);
         Assert.Equal(0, ScopeReport.PatchFailures);
-        Assert.True(ScopeReport.ListReadsRewritten >= 3);
+        Assert.Equal(4, ScopeReport.ListReadsRewritten);
         PlayerLookup writer = ScopeReport.Lookups.Single(l => l.Name == "PlayerAvatar.Start");
         Assert.True(writer.ReadsListDirectly && writer.WritesList && !writer.Patched);
         PlayerLookup hunter = ScopeReport.Lookups.Single(l => l.Name == "EnemyHunter.Update");
