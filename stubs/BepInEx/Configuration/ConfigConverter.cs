@@ -7,10 +7,6 @@ namespace BepInEx.Configuration;
 // Turns setting values into file text and back.
 internal static class ConfigConverter
 {
-    public static bool CanConvert(Type type) =>
-        type == typeof(bool) || type == typeof(string) || type == typeof(int) || type == typeof(float)
-        || type.IsEnum || type == typeof(KeyboardShortcut);
-
     public static string ToText(object value, Type type)
     {
         if (type == typeof(bool))

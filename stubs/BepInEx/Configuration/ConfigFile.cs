@@ -41,12 +41,7 @@ public class ConfigFile
         }
 
         var entry = new ConfigEntry<T>(this, section, key, defaultValue, description, defaultValue);
-        int index = _unbound.FindIndex(v => v.Section == section && v.Key == key);
-        if (index >= 0)
-        {
-            ((IBoundSetting)entry).Load(_unbound[index].Value);
-            _unbound.RemoveAt(index);
-        }
+        ((IBoundSetting)entry).Load(Take(_unbound, section, key));
         _bound.Add(entry);
         Save();
         return entry;
@@ -123,15 +118,23 @@ public class ConfigFile
 
         foreach (IBoundSetting setting in _bound)
         {
-            int index = read.FindIndex(v => v.Section == setting.Section && v.Key == setting.Key);
-            setting.Load(index >= 0 ? read[index].Value : null);
-            if (index >= 0)
-            {
-                read.RemoveAt(index);
-            }
+            setting.Load(Take(read, setting.Section, setting.Key));
         }
         _unbound.Clear();
         _unbound.AddRange(read);
+    }
+
+    // Removes the value read for this setting from the list and returns its text, or null when there is none.
+    private static string Take(List<FileValue> values, string section, string key)
+    {
+        int index = values.FindIndex(v => v.Section == section && v.Key == key);
+        if (index < 0)
+        {
+            return null;
+        }
+        string text = values[index].Value;
+        values.RemoveAt(index);
+        return text;
     }
 
     private sealed class FileValue
