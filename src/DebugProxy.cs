@@ -67,6 +67,7 @@ internal static class DebugProxy
 
         // What is the host looking at? Then that is the proxy: a "player" with the thing as its body.
         PhysGrabObject? prop = null;
+        float nearest = float.MaxValue;
         // The ray goes 6 m across all layers and ignores triggers. RaycastAll returns hits in no
         // set order, so the loop below keeps the nearest grabbable object.
         RaycastHit[] hits = Physics.RaycastAll(cam.transform.position, cam.transform.forward, 6f, ~0, QueryTriggerInteraction.Ignore);
@@ -76,8 +77,11 @@ internal static class DebugProxy
             if (hit.collider.GetComponentInParent<PlayerAvatar>() != null)
                 continue;
             PhysGrabObject? grab = hit.collider.GetComponentInParent<PhysGrabObject>();
-            if (grab != null && (prop == null || hit.distance < Vector3.Distance(cam.transform.position, prop.centerPoint)))
+            if (grab != null && hit.distance < nearest)
+            {
                 prop = grab;
+                nearest = hit.distance;
+            }
         }
 
         string what;
