@@ -504,7 +504,7 @@ internal sealed class ProxyDriver : MonoBehaviour
 		var extraction = false;
 		// The sphere has a radius of 0.25 m and sits 0.5 m above the feet. NonAlloc fills at most
 		// the 16-slot buffer, so further hits are dropped.
-		var count = Physics.OverlapSphereNonAlloc(feet + Vector3.up * 0.5f, SlowEvery, overlap, ~0, QueryTriggerInteraction.Collide);
+		var count = Physics.OverlapSphereNonAlloc(feet + Vector3.up * 0.5f, 0.25f, overlap, ~0, QueryTriggerInteraction.Collide);
 		for (var i = 0; i < count; i++)
 		{
 			var room = overlap[i] != null ? overlap[i].GetComponentInParent<RoomVolume>() : null;
