@@ -46,7 +46,7 @@ namespace ScopePartitioningLibrary
         {
             StringBuilder sb = new StringBuilder(
                 string.Format("{0} {1}: {2} player lookups found, {3} SemiFunc helpers; ",
-                    "ScopePartitioningLibrary", "1.0.0", lookups.Count, helpers.Count));
+                    Plugin.Name, Plugin.Version, lookups.Count, helpers.Count));
             List<string> parts = new List<string>();
             // Only patched lookups are counted. A combined scope forms its own group, ordered by
             // its value: Enemies | NPCs is 9, so it comes after NPCs (8).
