@@ -245,10 +245,9 @@ internal static class Discovery
     {
         try
         {
-            System.Reflection.Module runtime = module;
             // This relies on the token Cecil read from the file resolving to the same method in
             // the loaded module. Any failure is logged and gives null.
-            return runtime.ResolveMethod((int)m.MetadataToken.ToUInt32());
+            return module.ResolveMethod((int)m.MetadataToken.ToUInt32());
         }
         catch (System.Exception e)
         {

@@ -223,8 +223,7 @@ internal static class ProxyIds
     {
         // next is never 0 at first use, so the first id is 16,600,001. The range is 16,600,000 to
         // 16,699,998, and after 99,999 ids it wraps, where Create rejects any id still in use.
-        int id = LocalBase + ((next = next + 1) % 99999);
-        return id;
+        return LocalBase + ((next = next + 1) % 99999);
     }
     /// <summary>
     /// Covers both networked and local ids.

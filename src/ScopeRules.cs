@@ -96,13 +96,13 @@ namespace ScopePartitioningLibrary
 
         /// Fallbacks for classes not listed above, matched on the class name. The first
         /// pattern that matches wins.
-        static readonly (Func<string, bool> Match, PlayerScope Scope, string Rule)[] Patterns = new[]
+        static readonly (Func<string, bool> Match, PlayerScope Scope, string Rule)[] Patterns =
         {
-            ((Func<string, bool>)(n => n.StartsWith("Enemy")), PlayerScope.Enemies, "name starts with Enemy"),
-            ((Func<string, bool>)(n => n.StartsWith("Valuable") || n.EndsWith("Valuable")), PlayerScope.Valuables, "name starts or ends with Valuable"),
-            ((Func<string, bool>)(n => n.StartsWith("Item")), PlayerScope.Items, "name starts with Item"),
-            ((Func<string, bool>)(n => n.EndsWith("Trap") || n.StartsWith("Trap") || n.StartsWith("Animatronic")), PlayerScope.Hazards, "a trap or animatronic"),
-            ((Func<string, bool>)(n => n.StartsWith("Menu") || n.StartsWith("Platforms.")), PlayerScope.CameraAndUI, "a menu or platform class"),
+            (n => n.StartsWith("Enemy"), PlayerScope.Enemies, "name starts with Enemy"),
+            (n => n.StartsWith("Valuable") || n.EndsWith("Valuable"), PlayerScope.Valuables, "name starts or ends with Valuable"),
+            (n => n.StartsWith("Item"), PlayerScope.Items, "name starts with Item"),
+            (n => n.EndsWith("Trap") || n.StartsWith("Trap") || n.StartsWith("Animatronic"), PlayerScope.Hazards, "a trap or animatronic"),
+            (n => n.StartsWith("Menu") || n.StartsWith("Platforms."), PlayerScope.CameraAndUI, "a menu or platform class"),
         };
 
         /// <summary>
