@@ -1,8 +1,8 @@
 // The host's part: the BepInEx stand-in loads the plug-in into the game stand-in's level, and the engine
 // stand-in runs its frames. Then, as a mod would, this uses the library and prints what happens.
-//   dotnet run --project example                 a proxy that only enemies see (jobs 4 to 7)
-//   dotnet run --project example -- testkey      presses Debug.TestProxyKey in the menu and the level (job 9)
-//   dotnet run --project example -- host|client  two copies of the game sharing a room (job 8)
+//   dotnet run --project example                 a proxy that only enemies see
+//   dotnet run --project example -- testkey      presses Debug.TestProxyKey in the menu and the level
+//   dotnet run --project example -- host|client  two copies of the game sharing a room
 using System;
 using System.IO;
 using System.Threading;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ScopePartitioningLibrary.Tests;
 
-/// Job 9: the test proxy key (F8 in the test run's config), pressed through the engine stand-in.
+/// The test proxy key (F8 in the test run's config), pressed through the engine stand-in.
 public class DebugProxyTests
 {
     private static string Press(float thenRun) => Host.LogOf(() =>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ScopePartitioningLibrary.Tests;
 
-/// Job 8: networked proxies, through the Photon stand-in's room; other copies of the game are played by
+/// Networked proxies, through the Photon stand-in's room; other copies of the game are played by
 /// plain room peers.
 public class NetworkTests
 {

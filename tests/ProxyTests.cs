@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ScopePartitioningLibrary.Tests;
 
-/// Jobs 4 to 7: local proxies in a level, as a mod makes and uses them.
+/// Local proxies in a level, as a mod makes and uses them.
 public class ProxyTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ScopePartitioningLibrary.Tests;
 
-/// Jobs 1 to 3: the start, the scope overrides and the report, and the rules they rest on.
+/// The start, the scope overrides and the report, and the rules they rest on.
 public class StartTests
 {
     [Fact]
